@@ -1004,7 +1004,7 @@ namespace VELTEVAN.Patch
                 // Make sure that it's running
                 try
                 {
-                    ProcessStartInfo psi = new ProcessStartInfo("sc.exe", "start \"" + ServiceName);
+                    ProcessStartInfo psi = new ProcessStartInfo("sc.exe", "start \"" + ServiceName + "\"");
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = true;
                     Process p = new Process { StartInfo = psi };

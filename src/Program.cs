@@ -59,6 +59,8 @@ namespace VELTEVAN.Patch
 			// them during execution.
 			PatchInstallHelper.cReregisterSystemComponents = cReregisterSysComponentsList;
 			PatchInstallHelper.cReregisterVeltevanComponents    = cReregisterVeltevanComponentsList;
+			PatchInstallHelper.ExpectedFiles                    = ExpectedFiles;
+			PatchInstallHelper.PrerequisiteExes                 = PrerequisiteExes;
 
 			// stop the patch installer from updating version numbers
 			PatchInstallHelper.cUpdateVersionNumbers = false;

@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceProcess;
+using System.Threading;
+using Xunit;
+
+namespace VELTEVAN.Patch.Tests
+{
+    public class PatchTests : PatchMachine
+    {
+        /// <summary>
+        /// Records its arguments beside itself; on -service it installs its service, as the
+        /// Recorder Manager does.
+        /// </summary>
+        private const string ComExe = "echo \"$@\" >> \"$0.args\"\n" +
+                                      "if [ \"$1\" = -service ]; then sc.exe create \"VELTEVAN Recorder Manager\" binpath= \"$0\"; fi";
+
+        [Fact]
+        public void AReporterPatchCopiesRegistersAndStartsServices()
+        {
+            Installed("Gold", "VELTEVAN Reporter");
+            Write(Path.Combine(BinDir, "Skins", "Blue", "skin.xml"));
+            Write(Path.Combine(BinDir, "Warning.wav"));
+            Write(Path.Combine(BinDir, "skins.xsd"));
+            Write(Path.Combine(BinDir, "Departments.xml"), "new");
+            Write(Path.Combine(SettingsDir, "Departments.xml"), "edited");
+            Write(Path.Combine(BinDir, "VELTEVAN.Warehouse.ConfigService.exe"));
+            Write(Path.Combine(BinDir, "ASIOSourceFilter.dll"));
+            Script(Path.Combine(BinDir, "TheRecordCommunicatorServer.exe"), ComExe);
+            Script(Path.Combine(BinDir, "VELTEVANRecorderMgr.exe"), ComExe);
+            Script(Path.Combine(BinDir, "TheRecordPlayerService.exe"), "sleep 1");
+            Write(Path.Combine(InstallDir, "TheRecordLicense.txt"));
+            Write(Path.Combine(InstallDir, "PlayerAutoRun", "AutoRun.inf"));
+            Write(Path.Combine(InstallDir, "FTRAACDecoder.DLL"));
+            Write(Path.Combine(SystemDir, "FM20.DLL"));
+
+            Exception failure = Patch();
+
+            Assert.Equal(new string[0], Errors);
+            Assert.Null(failure);
+            Assert.True(File.Exists(Path.Combine(InstallDir, "Skins", "Blue", "skin.xml")));
+            Assert.True(File.Exists(Path.Combine(InstallDir, "Warning.wav")));
+            Assert.True(File.Exists(Path.Combine(InstallDir, "Skins", "skins.xsd")));
+            Assert.Equal("edited", File.ReadAllText(Path.Combine(SettingsDir, "Departments.xml")));
+            Assert.False(File.Exists(Path.Combine(InstallDir, "VELTEVAN.Warehouse.ConfigService.exe")));
+            Assert.True(File.Exists(Path.Combine(InstallDir, "ASIOSourceFilter.dll")));
+            Assert.False(File.Exists(Path.Combine(InstallDir, "TheRecordLicense.txt")));
+            Assert.False(File.Exists(Path.Combine(InstallDir, "PlayerAutoRun", "AutoRun.inf")));
+            Assert.Equal("/regserver\n", File.ReadAllText(Path.Combine(InstallDir, "TheRecordCommunicatorServer.exe.args")));
+            foreach (string service in new[] { "VELTEVAN Recorder Manager", "TheRecordPlayerService" })
+            {
+                Assert.Equal(ServiceControllerStatus.Running, new ServiceController(service).Status);
+                Assert.Equal("auto\n", File.ReadAllText(Path.Combine(ServicesDir, service, "start")));
+            }
+            Assert.Contains("Patch installation complete", File.ReadAllText(Path.Combine(InstallDir, "SysInfo\\TheRecord Installation Log.txt")));
+            Assert.Equal(new[] { 10, 20, 30, 40, 60, 70, 80, 90, 100 }, Progress);
+            Assert.Equal("Process complete.", Messages[Messages.Count - 1]);
+        }
+
+        [Theory]
+        [InlineData("Gold", "VELTEVAN Reporter", ServiceControllerStatus.Stopped)]
+        [InlineData("Player", null, ServiceControllerStatus.Running)]
+        public void StoppingEndsTheProductsProcessesAndServices(string key, string product, ServiceControllerStatus serviceAfter)
+        {
+            Installed(key, product);
+            Write(Path.Combine(ServicesDir, "VELTEVAN Recorder Manager", "status"), "Running");
+            string player = Path.Combine(InstallDir, "TheRecordPlayer");
+            File.Copy("/bin/sleep", player);
+            using (Process running = Process.Start(player, "60"))
+            {
+                // Until it has started, the new process has another name.
+                while (Process.GetProcessesByName("TheRecordPlayer").Length == 0 && !running.HasExited)
+                    Thread.Sleep(10);
+                Patch();
+
+                Assert.True(running.WaitForExit(5000));
+                Assert.Equal(serviceAfter, new ServiceController("VELTEVAN Recorder Manager").Status);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownExpectedNameStopsThePatchBeforeItCopies()
+        {
+            Installed("Gold", "VELTEVAN Reporter");
+            PatchInstallHelper.ExpectedFiles = new[] { "Warning.wav", "Unknown.dll" };
+            Write(Path.Combine(BinDir, "Warning.wav"));
+
+            Assert.IsType<PatchException>(Patch());
+
+            Assert.Equal(new[] { "Patch verification failed. The following file/directory was not known by the patcher: [Unknown.dll]" }, Errors);
+            Assert.False(File.Exists(Path.Combine(InstallDir, "Warning.wav")));
+        }
+
+        [Fact]
+        public void AnExpectedFileMissingFromBinIsAnError()
+        {
+            Installed("Gold", "VELTEVAN Reporter");
+            PatchInstallHelper.ExpectedFiles = new[] { "Warning.wav" };
+            Write(Path.Combine(BinDir, "Advice.wav"));
+
+            Assert.IsType<PatchException>(Patch());
+
+            Assert.Equal(new[] { "Missing expected file: [Warning.wav]" }, Errors);
+        }
+
+        [Theory]
+        [InlineData("sh", "-c \"exit 5\"", "Prerequisite installation failed (exit code 5): sh -c \"exit 5\"")]
+        [InlineData("no-such-prerequisite", "/quiet", "Error launching prerequisite (no-such-prerequisite /quiet): ")]
+        public void AFailedPrerequisiteAbortsThePatch(string fileName, string arguments, string error)
+        {
+            Installed("Gold", "VELTEVAN Reporter");
+            PatchInstallHelper.PrerequisiteExes = new[] { new PatchInstallHelper.Prerequisite(fileName, arguments) };
+
+            Assert.IsType<PatchException>(Patch());
+
+            Assert.StartsWith(error, Assert.Single(Errors));
+            Assert.Equal(new[] { 10, 20 }, Progress);
+        }
+    }
+}
