@@ -2123,9 +2123,7 @@ namespace VELTEVAN.Patch
                                     }
                                     else
                                     {
-                                        // The '$' is literal text in the message; String.Format
-                                        // does not interpolate it.
-                                        OutputError(String.Format("Failed to locate component: '${0}'", dll.FileName));
+                                        OutputError(String.Format("Failed to locate component: '{0}'", dll.FileName));
                                     }
                                 }
                             }
@@ -2143,7 +2141,7 @@ namespace VELTEVAN.Patch
                                     }
                                     else
                                     {
-                                        OutputError(String.Format("Failed to locate component: '${0}'", exe.FileName));
+                                        OutputError(String.Format("Failed to locate component: '{0}'", exe.FileName));
                                     }
                                 }
                             }
@@ -2204,7 +2202,7 @@ namespace VELTEVAN.Patch
                         }
                         else
                         {
-                            OutputError(String.Format("File not found '${0}': Unable to reregister.", dll.FileName));
+                            OutputError(String.Format("File not found '{0}': Unable to reregister.", dll.FileName));
                         }
                     }
                 }
@@ -2219,7 +2217,7 @@ namespace VELTEVAN.Patch
                         }
                         else
                         {
-                            OutputError(String.Format("File not found '${0}': Unable to reregister.", exe.FileName));
+                            OutputError(String.Format("File not found '{0}': Unable to reregister.", exe.FileName));
                         }
                     }
                 }
@@ -2269,16 +2267,15 @@ namespace VELTEVAN.Patch
         #region Staging checks
 
         /// <summary>
-        /// True if any stage item is present, regardless of product. Delete entries are checked at
-        /// the install root only, so a delete entry with a TargetPath does not by itself trigger
-        /// this stage.
+        /// True if any stage item is present, regardless of product. Delete entries are checked where
+        /// the delete loop looks: under their TargetPath, or at the install root when it is empty.
         /// </summary>
         internal static bool StageRequired_FilesAndDirectories(string aSourceDir)
         {
             return  Array.Exists(CopyWholeDirectories, p => Directory.Exists(Path.Combine(aSourceDir, p.DirectoryName))) ||
                     Array.Exists(CopyOnlyFiles, p => File.Exists(Path.Combine(aSourceDir, p.FileName))) ||
                     Array.Exists(NewFiles, p => File.Exists(Path.Combine(aSourceDir, p.FileName))) ||
-                    Array.Exists(DeleteFiles, p => File.Exists(Path.Combine(VeltevanDirectory, p.FileName)));
+                    Array.Exists(DeleteFiles, p => File.Exists(Path.Combine(VeltevanDirectory, p.TargetPath ?? "", p.FileName)));
         }
 
         /// <summary>

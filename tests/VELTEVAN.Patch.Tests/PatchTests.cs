@@ -117,5 +117,18 @@ namespace VELTEVAN.Patch.Tests
             Assert.StartsWith(error, Assert.Single(Errors));
             Assert.Equal(new[] { 10, 20 }, Progress);
         }
+
+        [Fact]
+        public void AnEmptyBinStillDeletesAndNamesAMissingComponent()
+        {
+            Installed("Gold", "VELTEVAN Reporter");
+            Write(Path.Combine(InstallDir, "PlayerAutoRun", "autoRun.html"));
+            Write(Path.Combine(InstallDir, "FTRAACDecoder.DLL"));
+
+            Assert.IsType<PatchException>(Patch());
+
+            Assert.False(File.Exists(Path.Combine(InstallDir, "PlayerAutoRun", "autoRun.html")));
+            Assert.Equal(new[] { "Failed to locate component: 'FM20.DLL'" }, Errors);
+        }
     }
 }
