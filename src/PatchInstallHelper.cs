@@ -841,8 +841,8 @@ namespace VELTEVAN.Patch
 
                 StopProcess("VELTEVAN.Warehouse.ConfigService");
                 StopProcess("VELTEVAN.Warehouse.ContentFinderService");
-                StopProcess("VELTEVAN.Warehouse.ContentUpdater");
-                StopProcess("VELTEVAN.Warehouse.LogsheetFinderServer");
+                StopProcess("VELTEVAN.Warehouse.ContentUpdaterService");
+                StopProcess("VELTEVAN.Warehouse.LogSheetFinderService");
                 StopProcess("VELTEVAN.Warehouse.LogSheetUpdaterService");
 
                 StopService("ContentFinderService");
@@ -1121,7 +1121,7 @@ namespace VELTEVAN.Patch
 
                 path = Path.Combine(VeltevanDirectory, "VELTEVAN.Warehouse.LogSheetUpdaterService.exe");
                 CreateAndStartService(true, "VELTEVAN Log Sheet Updater", path, "");
-                path = Path.Combine(VeltevanDirectory, "VELTEVAN.Warehouse.LogsheetFinderService.exe");
+                path = Path.Combine(VeltevanDirectory, "VELTEVAN.Warehouse.LogSheetFinderService.exe");
                 CreateAndStartService(true, "VELTEVAN Log Finder Service", path, "");
                 return;
             }
@@ -1427,8 +1427,8 @@ namespace VELTEVAN.Patch
 
         /// <summary>
         /// Runs each prerequisite in order, hidden, and waits up to five minutes for each. A launch
-        /// failure stops the remaining prerequisites. A non-zero exit other than 3010 also stops
-        /// them, and records an error.
+        /// failure stops the remaining prerequisites. A non-zero exit other than 3010, or a
+        /// prerequisite still running after five minutes, also stops them, and records an error.
         /// </summary>
         private static void InstallPrerequisites()
         {
@@ -1459,7 +1459,11 @@ namespace VELTEVAN.Patch
                 }
 
                 // 300000 ms is five minutes.
-                p.WaitForExit(300000);
+                if (!p.WaitForExit(300000))
+                {
+                    OutputError(String.Format("Prerequisite did not finish within five minutes: {0} {1}", p.StartInfo.FileName, p.StartInfo.Arguments));
+                    return;
+                }
                 if (p.ExitCode != 0)
                 {
                     // 3010 means the installation succeeded but needs a reboot
@@ -1654,7 +1658,7 @@ namespace VELTEVAN.Patch
             new FileAndTarget("VELTEVAN.Warehouse.ConfigurationUtility.exe", "", null,                    ProductType.WarehouseServer),
             new FileAndTarget("VELTEVAN.Warehouse.ConfigurationUtility.exe.config", "", null,                    ProductType.WarehouseServer),
             new FileAndTarget("VELTEVAN.Warehouse.ContentFinderService.exe", "", null,             ProductType.WarehouseServer),
-            new FileAndTarget("VELTEVAN.Warehouse.ContentUpdatedService.exe", "", null,            ProductType.WarehouseServer),
+            new FileAndTarget("VELTEVAN.Warehouse.ContentUpdaterService.exe", "", null,            ProductType.WarehouseServer),
             new FileAndTarget("VELTEVAN.Warehouse.LogSheetFinderService.exe", "", null,            ProductType.WarehouseServer),
             new FileAndTarget("VELTEVAN.Warehouse.LogSheetFinderService.exe.config", "", null,     ProductType.WarehouseServer),
             new FileAndTarget("VELTEVAN.Warehouse.LogSheetUpdaterService.exe", "", null,           ProductType.WarehouseServer),

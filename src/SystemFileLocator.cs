@@ -25,15 +25,13 @@ namespace VELTEVAN.Patch
 			// process on a 64-bit OS still searches SysWOW64.
 			if( Environment.Is64BitOperatingSystem )
 			{
-				// direct reference here to avoid a call to 
-				// Environment.SpecialFolders which includes a
-				// comparison to 32 bit mode in the sample code
-				// supplied on the Microsoft web site
-				iDirectoryToSearch = @"C:\Windows\SysWOW64\";
+				// the Windows folder is looked up, as Windows may be
+				// installed on another drive or in another folder
+				iDirectoryToSearch = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.Windows ), "SysWOW64" );
 			}
 			else
 			{
-				iDirectoryToSearch = @"C:\Windows\System32\";
+				iDirectoryToSearch = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.Windows ), "System32" );
 			}
 		}
 

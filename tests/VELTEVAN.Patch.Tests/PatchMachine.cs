@@ -23,7 +23,7 @@ namespace VELTEVAN.Patch.Tests
         protected static readonly string ProgramDir  = Path.GetDirectoryName(typeof(PatchInstallHelper).Assembly.Location);
         protected static readonly string InstallDir  = PatchInstallHelper.VeltevanDirectory;
         protected static readonly string BinDir      = Path.Combine(ProgramDir, "bin");
-        protected const string           SystemDir   = @"C:\Windows\SysWOW64\";
+        protected const string           SystemDir   = "SysWOW64";
         protected const string           SettingsDir = @"C:\VELTEVANSettings";
         protected readonly string        ServicesDir = Path.Combine(Path.GetTempPath(), "sc-services-" + Guid.NewGuid().ToString("N"));
 
@@ -49,6 +49,7 @@ namespace VELTEVAN.Patch.Tests
         {
             PatchInstallHelper.PatchMessage -= OnMessage;
             PatchInstallHelper.PatchError   -= OnError;
+            PatchInstallHelper.OverrideProductType = null;
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\VELTEVAN", false);
             File.Delete(Path.Combine(ProgramDir, "changes.txt"));
             foreach (string dir in new[] { InstallDir, BinDir, SystemDir, SettingsDir, ServicesDir })

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
@@ -80,6 +81,35 @@ namespace VELTEVAN.Patch.Tests
         }
 
         [Fact]
+        public void AWarehouseServerPatchStopsReplacesAndRecreatesItsServices()
+        {
+            PatchInstallHelper.OverrideProductType = PatchInstallHelper.ProductType.WarehouseServer;
+            Write(Path.Combine(InstallDir, "FTRAACDecoder.DLL"));
+            List<Process> running = new List<Process>();
+            // Each service's executable is running, and its new copy installs the service on -service.
+            foreach (KeyValuePair<string, string> service in new Dictionary<string, string>
+            {
+                { "ContentUpdaterService", "VELTEVAN.Warehouse.ContentUpdaterService" },
+                { "VELTEVAN Log Finder Service", "VELTEVAN.Warehouse.LogSheetFinderService" },
+            })
+            {
+                Script(Path.Combine(BinDir, service.Value + ".exe"), "if [ \"$1\" = -service ]; then sc.exe create \"" + service.Key + "\" binpath= \"$0\"; fi");
+                File.Copy("/bin/sleep", Path.Combine(InstallDir, service.Value));
+                running.Add(Process.Start(Path.Combine(InstallDir, service.Value), "60"));
+                while (Process.GetProcessesByName(service.Value).Length == 0 && !running[running.Count - 1].HasExited)
+                    Thread.Sleep(10);
+            }
+
+            Exception failure = Patch();
+
+            Assert.Equal(new string[0], Errors);
+            Assert.Null(failure);
+            Assert.All(running, p => Assert.True(p.WaitForExit(5000)));
+            Assert.Equal(ServiceControllerStatus.Running, new ServiceController("ContentUpdaterService").Status);
+            Assert.Equal(ServiceControllerStatus.Running, new ServiceController("VELTEVAN Log Finder Service").Status);
+        }
+
+        [Fact]
         public void AnUnknownExpectedNameStopsThePatchBeforeItCopies()
         {
             Installed("Gold", "VELTEVAN Reporter");
@@ -107,12 +137,22 @@ namespace VELTEVAN.Patch.Tests
         [Theory]
         [InlineData("sh", "-c \"exit 5\"", "Prerequisite installation failed (exit code 5): sh -c \"exit 5\"")]
         [InlineData("no-such-prerequisite", "/quiet", "Error launching prerequisite (no-such-prerequisite /quiet): ")]
+        [InlineData("sh", "-c \"echo $$ > prerequisite.pid; exec sleep 600\"", "Prerequisite did not finish within five minutes: sh -c")]
         public void AFailedPrerequisiteAbortsThePatch(string fileName, string arguments, string error)
         {
             Installed("Gold", "VELTEVAN Reporter");
             PatchInstallHelper.PrerequisiteExes = new[] { new PatchInstallHelper.Prerequisite(fileName, arguments) };
 
-            Assert.IsType<PatchException>(Patch());
+            Exception failure = Patch();
+            // The last case waits out the five minutes the patch gives a prerequisite; the
+            // prerequisite still running then is ended here.
+            if (File.Exists("prerequisite.pid"))
+            {
+                Process.GetProcessById(int.Parse(File.ReadAllText("prerequisite.pid"))).Kill();
+                File.Delete("prerequisite.pid");
+            }
+
+            Assert.IsType<PatchException>(failure);
 
             Assert.StartsWith(error, Assert.Single(Errors));
             Assert.Equal(new[] { 10, 20 }, Progress);
