@@ -769,10 +769,10 @@ namespace VELTEVAN.Patch
             StringBuilder sb = new StringBuilder();
 
             FileInfo fi = new FileInfo(Assembly.GetExecutingAssembly().Location);
-            string CompatLog = Path.Combine(fi.DirectoryName, "changes.txt");
-            if (File.Exists(CompatLog))
+            string changesPath = Path.Combine(fi.DirectoryName, "changes.txt");
+            if (File.Exists(changesPath))
             {
-                string text = File.ReadAllText(CompatLog);
+                string text = File.ReadAllText(changesPath);
                 sb.Append(text);
             }
             else
@@ -2244,12 +2244,12 @@ namespace VELTEVAN.Patch
 
             // Runs the installed uninstaller with -install when present. Any failure is swallowed
             // and the wait is capped at 10 seconds, so this step never sets HasError.
-            string universalPatchPath = Path.Combine(VeltevanDirectory, "UnifiedUninstaller.exe");
-            if (File.Exists(universalPatchPath))
+            string uninstallerPath = Path.Combine(VeltevanDirectory, "UnifiedUninstaller.exe");
+            if (File.Exists(uninstallerPath))
             {
                 try
                 {
-                    Process p = new Process { StartInfo = new ProcessStartInfo(universalPatchPath, "-install") };
+                    Process p = new Process { StartInfo = new ProcessStartInfo(uninstallerPath, "-install") };
                     p.Start();
                     p.WaitForExit(10000);
                 }
