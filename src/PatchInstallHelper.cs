@@ -772,11 +772,10 @@ namespace VELTEVAN.Patch
             string changesPath = Path.Combine(fi.DirectoryName, "changes.txt");
             if (File.Exists(changesPath))
             {
-                string text = File.ReadAllText(changesPath);
-                sb.Append(text);
+                sb.Append(File.ReadAllText(changesPath));
             }
             else
-                sb.Append(String.Format("Could not find changes list ({0}).", "changes.txt"));
+                sb.Append("Could not find changes list (changes.txt).");
 
             return sb.ToString();
         }
@@ -1174,9 +1173,7 @@ namespace VELTEVAN.Patch
         /// </summary>
         public static void StopProcess(string ProcessName)
         {
-            Process[] application;
-            application = Process.GetProcessesByName(ProcessName);
-            foreach (Process p in application)
+            foreach (Process p in Process.GetProcessesByName(ProcessName))
             {
 
                 // CloseMainWindow only posts a close request and returns; processes without a
@@ -1741,7 +1738,7 @@ namespace VELTEVAN.Patch
             // Aborting here is what makes the later type.Value reads in the copy loops non-null.
             if (GetProductTypeFromRegistry() == null)
             {
-                OutputError(string.Format("No VELTEVAN Gold product is installed. This patch cannot be applied."));
+                OutputError("No VELTEVAN Gold product is installed. This patch cannot be applied.");
                 throw new PatchException();
             }
 

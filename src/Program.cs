@@ -1,5 +1,3 @@
-using VELTEVAN.Patch;
-
 namespace VELTEVAN.Patch
 {
 	class Program
